@@ -518,7 +518,7 @@ namespace Hashing
             case SslError.Syscall:
               return -1;
             case SslError.Ssl:
-              if (IsRetryError(errno) || errno == Mono.Unix.Native.Errno.ESUCCESS) return ret;
+              if (IsRetryError(errno) || errno == 0) return ret;
               return -1;
             default:
               if (IsRetryError(errno)) return ret;
@@ -566,7 +566,7 @@ namespace Hashing
             case SslError.Syscall:
               return -1;
             case SslError.Ssl:
-              if (IsRetryError(errno) || errno == Mono.Unix.Native.Errno.ESUCCESS) return ret;
+              if (IsRetryError(errno) || errno == 0) return ret;
               return -1;
             case SslError.WantWrite:
               return ret;

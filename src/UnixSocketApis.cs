@@ -216,7 +216,7 @@ namespace Hashing
       // split into exactly two non-empty parts are ignored, as are unknown keys. A value that does
       // not parse leaves the current setting unchanged. Because this runs last, file values win
       // over both platform sets.
-      string path = C.h() + "os.def";
+      string path = AppPaths.GetBaseDirectory() + "os.def";
       if (File.Exists(path))
       {
         using (FileStream fileStream = File.Open(path, FileMode.Open, FileAccess.Read))
@@ -448,6 +448,21 @@ namespace Hashing
     }
 
     public static int SockAddrInLength() => 16;
+
+    /// <summary>
+    /// The 16-byte AF_INET address for host:port, laid out as SockAddrIn, or null when host is not
+    /// an IPv4 address.
+    /// </summary>
+    public static unsafe byte[] BuildSockAddrIn(string host, ushort port)
+    {
+      IPAddress ipAddress;
+      if (!IPAddress.TryParse(host, out ipAddress) || ipAddress.AddressFamily != AddressFamily.InterNetwork)
+        return null;
+      byte[] sockAddr = new byte[UnixSocketApis.SockAddrInLength()];
+      fixed (byte* numPtr = sockAddr)
+        *(UnixSocketApis.SockAddrIn*) numPtr = new UnixSocketApis.SockAddrIn(host, port);
+      return sockAddr;
+    }
 
     /// <summary>
     /// Total address length in bytes. The path area is this minus the 2 family bytes: 108 bytes for
@@ -1118,7 +1133,7 @@ namespace Hashing
     {
       // Returns -1 without calling E.a when the session handle is zero, the buffer is null or
       // count is below 1.
-      return ssl != IntPtr.Zero && buffer != null && count >= 1 ? E.a(ssl, buffer, offset, count) : -1;
+      return ssl != IntPtr.Zero && buffer != null && count >= 1 ? OpenSslNative.WriteFully(ssl, buffer, offset, count) : -1;
     }
 
     public static unsafe int SendBytes(int socket, byte[] buffer, int offset, int count, ref int errorCode)
@@ -1178,7 +1193,7 @@ namespace Hashing
       // A count below 1 always gives -1.
       if (count < 1)
         return count < 1 ? -1 : 0;
-      return E.A(ssl, buffer, offset, count);
+      return OpenSslNative.ReadFully(ssl, buffer, offset, count);
     }
 
     public static unsafe int TrySend2(IntPtr ssl, byte[] buffer, int offset, int count)
@@ -1228,7 +1243,7 @@ namespace Hashing
       while (true)
       {
         ++num1;
-        num2 = E.A(ssl, buffer, count);
+        num2 = OpenSslNative.SslPeek(ssl, buffer, count);
         if (num2 >= 0)
           return num2;
         int lastWin32Error = Marshal.GetLastWin32Error();
