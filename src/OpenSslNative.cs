@@ -242,6 +242,7 @@ namespace Hashing
     {
       SslLibraryInit();
       SslLoadErrorStrings();
+      InitializeCallbacks();
     }
 
     public static unsafe IntPtr CreateServerContext(string certFile, string keyFile, string protocols, string[] host, string cipherList = null)
@@ -293,8 +294,8 @@ namespace Hashing
           else      //已存在
           {
             IntPtr old = hostContexts[h];
-            bool isDefaultSslCtx = (sslcont == DefaultContext);
-            FreeContext(sslcont); //新加入就放弃。
+            bool isDefaultSslCtx = (old == DefaultContext);
+            FreeContext(old); //新加入的替换旧的。
             hostContexts[h] = sslcont;
             if (isDefaultSslCtx) DefaultContext = sslcont;
           }
@@ -405,7 +406,7 @@ namespace Hashing
       locks = new IntPtr[n];
       for (int i = 0; i < n; i++)
       {
-        locks[i] = Marshal.AllocHGlobal(40);
+        locks[i] = Marshal.AllocHGlobal(48);  //pthread_mutex_t: 40 bytes on x86-64, 48 on 64-bit Arm
         pthread_mutex_init(locks[i], IntPtr.Zero);
       }
       CRYPTO_set_id_callback(pthread_self);
