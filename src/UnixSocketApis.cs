@@ -425,7 +425,7 @@ namespace Hashing
     public static unsafe int QueryInputBytes(int socket, ref int available)
     {
       int optlen = 0;
-      int num = UnixSocketApis.Ioctl(socket, 1074030207, (void*) &optlen);
+      int num = UnixSocketApis.Ioctl(socket, C.E() ? 21531 : 1074030207, (void*) &optlen);
       available = optlen;
       return num;
     }
