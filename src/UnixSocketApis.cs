@@ -1131,8 +1131,8 @@ namespace Hashing
 
     public static unsafe int SendBytes(IntPtr ssl, byte* buffer, int offset, int count)
     {
-      // Returns -1 without calling E.a when the session handle is zero, the buffer is null or
-      // count is below 1.
+      // Returns -1 without calling OpenSslNative.WriteFully when the session handle is zero, the
+      // buffer is null or count is below 1.
       return ssl != IntPtr.Zero && buffer != null && count >= 1 ? OpenSslNative.WriteFully(ssl, buffer, offset, count) : -1;
     }
 
