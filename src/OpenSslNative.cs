@@ -59,6 +59,11 @@ namespace Hashing
     private static IntPtr rsa2048Key = IntPtr.Zero;
     internal static IntPtr DefaultContext = IntPtr.Zero;
     private static IntPtr[] locks;
+    //交给OpenSSL的回调，须一直引用，免被回收
+    private static readonly Func<IntPtr, int, int, IntPtr> tmpRsaCallback = OnTmpRsaCallback;
+    private static readonly Func<IntPtr, IntPtr, IntPtr, ServerNameResult> servernameCallback = OnSslServernameCallback;
+    private static readonly Func<UIntPtr> idCallback = pthread_self;
+    private static readonly Action<int, int, IntPtr, int> lockingCallback = LockingCallback;
 
     [DllImport(LibC, EntryPoint = "pthread_mutex_init", SetLastError = true)]
     private static extern int pthread_mutex_init(IntPtr mutex, IntPtr mutexAttributes);
@@ -262,21 +267,23 @@ namespace Hashing
       int len = bytes.Length < 30 ? bytes.Length : 30;
       Marshal.Copy(bytes, 0, ptr00, len);    //Marshal.Copy(源,开始位置,目标,长度)
       SslCtxSetSessionIdContext(sslcont, (char*)ptr00.ToPointer(), len);
+      Marshal.FreeHGlobal(ptr00);   //OpenSSL已复制
       ret = SslCtxUseCertificateFile(sslcont, certFile, FileType.Pem);
 
       if (ret != 1)
       {
+        FreeContext(sslcont);
         throw new Exception("Use certificate failure.");
       }
       ret = SslCtxUsePrivateKeyFile(sslcont, keyFile, FileType.Pem);
-      if (ret != 1) throw new Exception("Use privateKey failure.");
+      if (ret != 1) { FreeContext(sslcont); throw new Exception("Use privateKey failure."); }
       ret = SslCtxCheckPrivateKey(sslcont);
-      if (ret != 1) throw new Exception("Check private key failure.");
+      if (ret != 1) { FreeContext(sslcont); throw new Exception("Check private key failure."); }
 
 
-      SslCtxSetTmpRsaCallback(sslcont, OnTmpRsaCallback);
+      SslCtxSetTmpRsaCallback(sslcont, tmpRsaCallback);
 
-      SetServernameCallback(sslcont, OnSslServernameCallback);
+      SetServernameCallback(sslcont, servernameCallback);
 
       SetProtocols(sslcont, protocols);
 
@@ -295,8 +302,8 @@ namespace Hashing
           {
             IntPtr old = hostContexts[h];
             bool isDefaultSslCtx = (old == DefaultContext);
-            FreeContext(old); //新加入的替换旧的。
             hostContexts[h] = sslcont;
+            if (!hostContexts.Values.Contains(old)) FreeContext(old); //新加入的替换旧的，旧的不再有主机名时释放。
             if (isDefaultSslCtx) DefaultContext = sslcont;
           }
           if (h == "*" || DefaultContext == IntPtr.Zero) DefaultContext = sslcont; //是通用证书，或第一个证书
@@ -309,7 +316,7 @@ namespace Hashing
     {
       //字母的大小写不区分
 
-      if (string.IsNullOrEmpty(cipher)) cipher = "TLSv1";
+      if (string.IsNullOrEmpty(cipher)) cipher = "sslv23";
 
       string[] ciphers;
       if (cipher.IndexOf(" ") != -1) ciphers = cipher.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -356,6 +363,8 @@ namespace Hashing
             break;
           default:
             tls10 = true;
+            tls11 = true;
+            tls12 = true;
             break;
         }
       }
@@ -409,8 +418,8 @@ namespace Hashing
         locks[i] = Marshal.AllocHGlobal(48);  //pthread_mutex_t: 40 bytes on x86-64, 48 on 64-bit Arm
         pthread_mutex_init(locks[i], IntPtr.Zero);
       }
-      CRYPTO_set_id_callback(pthread_self);
-      CRYPTO_set_locking_callback(LockingCallback);
+      CRYPTO_set_id_callback(idCallback);
+      CRYPTO_set_locking_callback(lockingCallback);
     }
 
     //flage & CRYPTO_LOCK        CRYPTO_LOCK for locking, CRYPTO_UNLOCK for unlocking, CRYPTO_READ for read locks and CRYPTO_WRITE.

@@ -105,7 +105,11 @@ namespace Hashing
             // each client gets the certificate of the name it asked for
             IntPtr first = CreateContext("first.test");
             CreateContext("second.test");
-            foreach (string name in new[] { "first.test", "second.test" })
+            // a context that keeps one of its names when the other is registered again
+            string[] kept = MakeCertificate("kept.test");
+            OpenSslNative.CreateServerContext(kept[0], kept[1], "tlsv1.2", new[] { "kept.test", "moved.test" });
+            CreateContext("moved.test");
+            foreach (string name in new[] { "first.test", "second.test", "kept.test" })
             {
                 Process client;
                 int fd;
@@ -121,6 +125,10 @@ namespace Hashing
             Finish(session, c, f);
             Assert.Equal(IntPtr.Zero, Accept(CreateContext("tls10.test", "tlsv1"), "-tls1_2 -servername tls10.test", out c, out f));
             c.WaitForExit();
+            // without a protocol list, TLS 1.2 is taken
+            session = Accept(CreateContext("default.test", null), "-tls1_2 -servername default.test", out c, out f);
+            Assert.NotEqual(IntPtr.Zero, session);
+            Finish(session, c, f);
 
             // a host registered again gets a context that still completes a handshake
             CreateContext("twice.test");
