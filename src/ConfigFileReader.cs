@@ -44,7 +44,7 @@ namespace Hashing
         tmp = RemoveRemark(tmp);
         if (string.IsNullOrEmpty(tmp))
         { }
-        else if (tmp.IndexOf('{') == -1)  //单行
+        else if (tmp.IndexOf('{') == -1 || tmp[tmp.Length - 1] == '}')  //单行，或 {} 在同一行
         {
           tmpKey = "";
           tmpValue = "";

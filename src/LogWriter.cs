@@ -35,6 +35,7 @@ namespace Hashing
     private void Dispose(bool disposing)
     {
       if (disposed) return;
+      WriteLogToFile(buffend);  //写入缓存中余下的
       if (write_fd > 0)
       {
         AT.Syscall.close(write_fd);
@@ -62,6 +63,12 @@ namespace Hashing
           }
           Buffer.BlockCopy(bytes, start, buff, buffend, len);
           buffend += len;
+          if (flush)
+          {
+            WriteLogToFile(buffend);  //要求提交，新数据也写入
+            Array.Clear(buff, 0, buffend);
+            buffend = 0;
+          }
         }
         catch (Exception)
         { }
@@ -89,6 +96,7 @@ namespace Hashing
       if (bytes > 8000000)
       {
         AT.Syscall.close(write_fd);
+        write_fd = 0;
         try
         {
           FileInfo f = new FileInfo(path);

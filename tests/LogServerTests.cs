@@ -59,6 +59,7 @@ namespace Hashing
             string siteLog = File.ReadAllText(dir + "logs/default");
             Assert.True(siteLog.Length > 4096);
             Assert.StartsWith("request 0x", siteLog);
+            Assert.EndsWith("request 49" + new string('x', 100) + "\n", siteLog);
             Assert.False(File.Exists(dir + "logs/unknown"));
         }
 

@@ -21,13 +21,14 @@ namespace Hashing
             string path = dir + "test.conf";
             File.WriteAllText(path, string.Join("\n",
                 "# comment = 1", "// comment = 2", "SiteLogDir = /var/log/x   # after a value", "Port=80 // after a value",
-                "novalue", "=nokey", "empty=", "Block={", "  a", "", "  b", "}", "Root=/a", "Root=/b", "root=/c"));
+                "novalue", "=nokey", "empty=", "Inline={ x }", "Block={", "  a", "", "  b", "}", "Root=/a", "Root=/b", "root=/c"));
             Assert.Equal("/var/log/x", ConfigFileReader.ReadValue(path, "sitelogdir"));
             Assert.Equal("80", ConfigFileReader.ReadValue(path, "PORT"));
+            Assert.Equal("{ x }", ConfigFileReader.ReadValue(path, "inline"));
             Assert.Equal("{ a b }", ConfigFileReader.ReadValue(path, "block"));
             Assert.Equal("/a;/b", ConfigFileReader.ReadValue(path, "Root"));
             Assert.Equal("", ConfigFileReader.ReadValue(path, "unknown"));
-            Assert.Equal(new[] { "SiteLogDir", "Port", "Block", "Root", "root" }, ConfigFileReader.ParseFile(path).Keys.ToArray());
+            Assert.Equal(new[] { "SiteLogDir", "Port", "Inline", "Block", "Root", "root" }, ConfigFileReader.ParseFile(path).Keys.ToArray());
             using (FileStream fs = File.OpenRead(path))
                 Assert.Equal("80", ConfigFileReader.ReadValueFromStream(fs, "port"));
 
@@ -64,13 +65,16 @@ namespace Hashing
             using (var writer = new RotatingLogWriter(path))
             {
                 Write(writer, 'a', 10, true);
-                Write(writer, 'b', 4086);
-                Assert.False(File.Exists(path));
+                Write(writer, 'b', 4096);
+                Assert.Equal(new string('a', 10), File.ReadAllText(path));
                 Write(writer, 'c', 5);
-                Assert.Equal(new string('a', 10) + new string('b', 4086), File.ReadAllText(path));
+                Assert.Equal(new string('a', 10) + new string('b', 4096), File.ReadAllText(path));
                 Write(writer, 'd', 1, true);
-                Assert.EndsWith("bccccc", File.ReadAllText(path));
+                Assert.EndsWith("bcccccd", File.ReadAllText(path));
+                Write(writer, 'g', 1);
             }
+            // what is still buffered is written when the writer is disposed
+            Assert.EndsWith("bcccccdg", File.ReadAllText(path));
 
             File.WriteAllText(path, new string('x', 8000001));
             using (var writer = new RotatingLogWriter(path))
@@ -78,7 +82,7 @@ namespace Hashing
                 Write(writer, 'e', 1);
                 Write(writer, 'f', 1, true);
             }
-            Assert.Equal("e", File.ReadAllText(path));
+            Assert.Equal("ef", File.ReadAllText(path));
             string rotated = Directory.GetFiles(dir).Single(f => f != path);
             Assert.Matches(@"site\.\d{6}\.\d{4}$", rotated);
             Assert.Equal(8000001, new FileInfo(rotated).Length);
