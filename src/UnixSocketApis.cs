@@ -498,14 +498,17 @@ namespace Hashing
 
     public static int BindUnixSocket(string path)
     {
+      byte[] name = UnixSocketApis.BuildSunPath(path);
       int fd = UnixSocketApis.Socket(1, (int) UnixSocketApis.SockDgram, 0);
       // Descriptors below 3 count as failure, so a -1 error and the standard stream numbers 0-2
       // are both rejected.
       if (fd < 3)
         throw new SocketException();
-      byte[] name = UnixSocketApis.BuildSunPath(path);
       if (UnixSocketApis.Bind(fd, name, (uint) name.Length) != 0)
+      {
+        UnixSocketApis.Close(fd);
         throw new Exception("Error: UnixSocketApis: Bind failure. Path: " + path);
+      }
       return fd;
     }
 
@@ -833,7 +836,12 @@ namespace Hashing
     public static int SendHeaderAndFile(int socket, byte[] header, ref int headerOffset, ref int headerCount, int file, ref long offset, ref long count)
     {
       if (header == null || headerCount < 1)
-        return UnixSocketApis.SendFileWithOffset(socket, file, ref offset, count);
+      {
+        int sent = UnixSocketApis.SendFileWithOffset(socket, file, ref offset, count);
+        if (sent > 0)
+          count = count - (long) sent;
+        return sent;
+      }
       // Corking holds back the header so it can leave in the same segments as the start of the
       // file. On platforms where C.E() is false this call does nothing.
       UnixSocketApis.SetCork(socket, true);

@@ -79,9 +79,13 @@ namespace Hashing
             long offset = 0, count = 9;
             while (headerCount > 0 || count > 0)
                 Assert.True(UnixSocketApis.SendHeaderAndFile(client, header, ref headerOffset, ref headerCount, file, ref offset, ref count) >= 0);
+            offset = 0;
+            count = 9;
+            Assert.Equal(9, UnixSocketApis.SendHeaderAndFile(client, null, ref headerOffset, ref headerCount, file, ref offset, ref count));
+            Assert.Equal(0, count);
             Syscall.close(file);
             File.Delete(path);
-            Assert.Equal("header;file body", Receive(server, 16));
+            Assert.Equal("header;file bodyfile body", Receive(server, 25));
 
             UnixSocketApis.Close(server);
             UnixSocketApis.SendBytes(client, header, 0, 1);
