@@ -337,6 +337,7 @@ namespace Hashing
             ssl3 = true;
             break;
           case "sslv23":
+          default:    //未知的按默认处理
             tls10 = true;
             tls11 = true;
             tls12 = true;
@@ -359,11 +360,6 @@ namespace Hashing
           case "tls1_2":
           case "tlsv1_2":
           case "tlsv1.2":
-            tls12 = true;
-            break;
-          default:
-            tls10 = true;
-            tls11 = true;
             tls12 = true;
             break;
         }
