@@ -49,7 +49,7 @@ namespace Hashing
     {
       if (string.IsNullOrEmpty(path)) return;
       if (len > BufferSize) len = BufferSize;
-      long timenow = C.i();
+      long timenow = Platform.MonotonicSeconds();
       lock (this)
       {
         try

@@ -197,9 +197,9 @@ namespace Hashing
       UnixSocketApis.SendFileImplementation = new UnixSocketApis.PositionalReader(UnixSocketApis.SendFileLinux);
       UnixSocketApis.LogHandler = (Action<string>) null;
       UnixSocketApis.SunPathLayout = UnixSocketApis.DetectSunPathLayout();
-      // When C.E() is false, the alternate flag values and the BSD-style sendfile replace the
-      // defaults set above. The os.def file below can still override both sets.
-      if (!C.E())
+      // When Platform.IsLinux() is false, the alternate flag values and the BSD-style sendfile
+      // replace the defaults set above. The os.def file below can still override both sets.
+      if (!Platform.IsLinux())
       {
         UnixSocketApis.MsgDontWait = 131072;
         UnixSocketApis.ONonBlock = (ushort) 4;
@@ -425,7 +425,7 @@ namespace Hashing
     public static unsafe int QueryInputBytes(int socket, ref int available)
     {
       int optlen = 0;
-      int num = UnixSocketApis.Ioctl(socket, C.E() ? 21531 : 1074030207, (void*) &optlen);
+      int num = UnixSocketApis.Ioctl(socket, Platform.IsLinux() ? 21531 : 1074030207, (void*) &optlen);
       available = optlen;
       return num;
     }
@@ -558,7 +558,7 @@ namespace Hashing
       while (true)
       {
         ++attempts;
-        long start = C.I();
+        long start = Platform.MonotonicMilliseconds();
         result = Syscall.poll(numArray, timeout);
         // A poll timeout means the connect did not finish in time, and the socket is closed.
         if (result == 0)
@@ -587,10 +587,11 @@ namespace Hashing
           UnixSocketApis.Close(fd1);
           return -1;
         }
-        // The remaining budget shrinks by the time poll used, as measured by C.I(). Retries stop
-        // when 10 ms or less remains, or after the third attempt. For example, with 100 ms
-        // requested and a 95 ms interrupted poll, 5 ms remain and the loop gives up.
-        timeout -= (int) (C.I() - start);
+        // The remaining budget shrinks by the time poll used, as measured by
+        // Platform.MonotonicMilliseconds(). Retries stop when 10 ms or less remains, or after the
+        // third attempt. For example, with 100 ms requested and a 95 ms interrupted poll, 5 ms
+        // remain and the loop gives up.
+        timeout -= (int) (Platform.MonotonicMilliseconds() - start);
         if (timeout <= 10 || attempts >= 3)
           break;
         errno = Stdlib.GetLastError();
@@ -777,11 +778,11 @@ namespace Hashing
     }
 
     /// <summary>
-    /// Returns -1 without touching the socket when C.E() is false.
+    /// Returns -1 without touching the socket when Platform.IsLinux() is false.
     /// </summary>
     public static unsafe int SetCork(int socket, bool enabled)
     {
-      if (!C.E())
+      if (!Platform.IsLinux())
         return -1;
       int num = 0;
       if (enabled)
@@ -791,7 +792,7 @@ namespace Hashing
 
     public static unsafe int GetCork(int socket, ref bool enabled)
     {
-      if (!C.E())
+      if (!Platform.IsLinux())
         return -1;
       int optval = 0;
       int optlen = IntPtr.Size;
@@ -843,7 +844,7 @@ namespace Hashing
         return sent;
       }
       // Corking holds back the header so it can leave in the same segments as the start of the
-      // file. On platforms where C.E() is false this call does nothing.
+      // file. On platforms where Platform.IsLinux() is false this call does nothing.
       UnixSocketApis.SetCork(socket, true);
       int num1 = UnixSocketApis.SendBytes(socket, header, headerOffset, headerCount);
       if (num1 > 0)
@@ -1285,7 +1286,7 @@ namespace Hashing
       pollfdArray[0].events = PollEvents.POLLIN | PollEvents.POLLHUP;
       while (true)
       {
-        long start = C.I();
+        long start = Platform.MonotonicMilliseconds();
         int num = Syscall.poll(pollfdArray, 1U, timeout);
         if (num > 0)
         {
@@ -1302,7 +1303,7 @@ namespace Hashing
         Errno lastError = Stdlib.GetLastError();
         if (lastError != 0 && lastError != Errno.EINTR && lastError != Errno.EAGAIN)
           break;
-        int elapsed = (int) (C.I() - start);
+        int elapsed = (int) (Platform.MonotonicMilliseconds() - start);
         timeout -= elapsed;
         if (timeout < 5)
           return 0;
@@ -1321,7 +1322,7 @@ namespace Hashing
       pollfdArray[0].events = PollEvents.POLLOUT | PollEvents.POLLHUP;
       while (true)
       {
-        long start = C.I();
+        long start = Platform.MonotonicMilliseconds();
         int num = Syscall.poll(pollfdArray, 1U, timeout);
         if (num > 0)
         {
@@ -1334,7 +1335,7 @@ namespace Hashing
         Errno lastError = Stdlib.GetLastError();
         if (lastError != 0 && lastError != Errno.EINTR && lastError != Errno.EAGAIN)
           break;
-        int elapsed = (int) (C.I() - start);
+        int elapsed = (int) (Platform.MonotonicMilliseconds() - start);
         timeout -= elapsed;
         // The exit test here is <= 5, not < 5 as in WaitReadable.
         if (timeout <= 5)
@@ -1372,8 +1373,8 @@ namespace Hashing
 
     public static unsafe int SetKeepAliveTime(int socket, int seconds)
     {
-      // Returns 0 without touching the socket when C.E() is false.
-      if (!C.E())
+      // Returns 0 without touching the socket when Platform.IsLinux() is false.
+      if (!Platform.IsLinux())
         return 0;
       int optval = 0;
       int optlen = 4;
@@ -1394,7 +1395,7 @@ namespace Hashing
 
     public static unsafe int GetKeepAliveTime(int socket)
     {
-      if (!C.E())
+      if (!Platform.IsLinux())
         return 0;
       int optval = 0;
       int optlen = 4;

@@ -6,11 +6,11 @@ namespace Hashing
     /// <summary>
     /// Platform test and clocks for the socket helpers and the site log writer.
     /// </summary>
-    internal static class C
+    internal static class Platform
     {
-        private static readonly bool isLinux = IsLinux();
+        private static readonly bool isLinux = DetectLinux();
 
-        private static bool IsLinux()
+        private static bool DetectLinux()
         {
             Utsname name;
             return Syscall.uname(out name) == 0 && name.sysname == "Linux";
@@ -19,7 +19,7 @@ namespace Hashing
         /// <summary>
         /// True on Linux; false on the BSDs and macOS, which take the alternate socket flags.
         /// </summary>
-        public static bool E()
+        public static bool IsLinux()
         {
             return isLinux;
         }
@@ -27,7 +27,7 @@ namespace Hashing
         /// <summary>
         /// A monotonic clock in milliseconds.
         /// </summary>
-        public static long I()
+        public static long MonotonicMilliseconds()
         {
             return Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
         }
@@ -35,9 +35,9 @@ namespace Hashing
         /// <summary>
         /// The same clock in seconds.
         /// </summary>
-        public static long i()
+        public static long MonotonicSeconds()
         {
-            return I() / 1000;
+            return MonotonicMilliseconds() / 1000;
         }
     }
 }
