@@ -47,7 +47,7 @@ namespace Hashing
     public static readonly ushort SolSocket;
     public static readonly int MsgDontWait;
     public static readonly int SunPathLayout;
-    private static readonly UnixSocketApis.PositionalReader SendFileImplementation;
+    private static readonly UnixSocketApis.FileSender SendFileImplementation;
     public static Action<string> LogHandler;
 
     [DllImport("libc", EntryPoint = "socket", SetLastError = true)]
@@ -194,7 +194,7 @@ namespace Hashing
       UnixSocketApis.SoError = 4;
       UnixSocketApis.SolSocket = (ushort) 1;
       UnixSocketApis.MsgDontWait = 16384;
-      UnixSocketApis.SendFileImplementation = new UnixSocketApis.PositionalReader(UnixSocketApis.SendFileLinux);
+      UnixSocketApis.SendFileImplementation = new UnixSocketApis.FileSender(UnixSocketApis.SendFileLinux);
       UnixSocketApis.LogHandler = (Action<string>) null;
       UnixSocketApis.SunPathLayout = UnixSocketApis.DetectSunPathLayout();
       // When Platform.IsLinux() is false, the alternate flag values and the BSD-style sendfile
@@ -210,7 +210,7 @@ namespace Hashing
         UnixSocketApis.SoSndTimeo = 4101;
         UnixSocketApis.SoRcvTimeo = 4102;
         UnixSocketApis.SoLinger = 128;
-        UnixSocketApis.SendFileImplementation = new UnixSocketApis.PositionalReader(UnixSocketApis.SendFileBsd);
+        UnixSocketApis.SendFileImplementation = new UnixSocketApis.FileSender(UnixSocketApis.SendFileBsd);
       }
       // Optional overrides come from lines of the form KEY:VALUE in os.def. Lines that do not
       // split into exactly two non-empty parts are ignored, as are unknown keys. A value that does
@@ -513,11 +513,11 @@ namespace Hashing
     }
 
     /// <summary>
-    /// Despite the name, this opens a TCP (AF_INET, stream) connection to host:port. It returns the
+    /// Opens a TCP (AF_INET, stream) connection to host:port. It returns the
     /// descriptor left in non-blocking mode, or -1 after closing it. The timeout is in milliseconds
     /// and is shared across up to three poll attempts.
     /// </summary>
-    public static unsafe int ConnectUnixSocket(string host, int port, int timeout)
+    public static unsafe int ConnectTcpSocket(string host, int port, int timeout)
     {
       byte[] sockaddr = UnixSocketApis.BuildSockAddrIn(host, (ushort) port);
       if (sockaddr == null)
@@ -1145,18 +1145,18 @@ namespace Hashing
       return ssl != IntPtr.Zero && buffer != null && count >= 1 ? OpenSslNative.WriteFully(ssl, buffer, offset, count) : -1;
     }
 
-    public static unsafe int SendBytes(int socket, byte[] buffer, int offset, int count, ref int errorCode)
+    public static unsafe int ReceiveBytes(int socket, byte[] buffer, int offset, int count, ref int errorCode)
     {
       fixed (byte* numPtr = buffer)
-        return UnixSocketApis.SendBytes(socket, numPtr, offset, count, ref errorCode);
+        return UnixSocketApis.ReceiveBytes(socket, numPtr, offset, count, ref errorCode);
     }
 
     /// <summary>
-    /// This overload reads from the socket with a non-blocking recv. It returns the bytes read, or
+    /// Reads from the socket with a non-blocking recv. It returns the bytes read, or
     /// -1 in three cases: the peer closed (recv returned 0), more than 30 transient retries (about
     /// 1 ms sleep each), or a fatal error. errorCode is written only in the fatal case.
     /// </summary>
-    public static unsafe int SendBytes(int socket, byte* buffer, int offset, int count, ref int errorCode)
+    public static unsafe int ReceiveBytes(int socket, byte* buffer, int offset, int count, ref int errorCode)
     {
       buffer += offset;
       int num2 = 0;
@@ -1195,7 +1195,7 @@ namespace Hashing
       return num1;
     }
 
-    public static unsafe int TrySend(IntPtr ssl, byte* buffer, int offset, int count)
+    public static unsafe int TryReceive(IntPtr ssl, byte* buffer, int offset, int count)
     {
       if (ssl == IntPtr.Zero)
         return -1;
@@ -1205,13 +1205,13 @@ namespace Hashing
       return OpenSslNative.ReadFully(ssl, buffer, offset, count);
     }
 
-    public static unsafe int TrySend2(IntPtr ssl, byte[] buffer, int offset, int count)
+    public static unsafe int TryReceive(IntPtr ssl, byte[] buffer, int offset, int count)
     {
       fixed (byte* numPtr = buffer)
-        return UnixSocketApis.TrySend(ssl, numPtr, offset, count);
+        return UnixSocketApis.TryReceive(ssl, numPtr, offset, count);
     }
 
-    public static unsafe int SendRetry(int socket, byte* buffer, int count)
+    public static unsafe int Peek(int socket, byte* buffer, int count)
     {
       int num1 = 0;
       int num2;
@@ -1233,7 +1233,7 @@ namespace Hashing
       return num2;
     }
 
-    public static unsafe int TrySend(int socket, byte[] buffer, int offset, int count)
+    public static unsafe int TryPeek(int socket, byte[] buffer, int offset, int count)
     {
       // Descriptor 0 is refused with -1.
       if (socket == 0)
@@ -1241,11 +1241,11 @@ namespace Hashing
       fixed (byte* numPtr1 = buffer)
       {
         byte* numPtr2 = numPtr1 + offset;
-        return UnixSocketApis.SendRetry(socket, numPtr2, count);
+        return UnixSocketApis.Peek(socket, numPtr2, count);
       }
     }
 
-    public static unsafe int SendRetry(IntPtr ssl, byte* buffer, int count)
+    public static unsafe int Peek(IntPtr ssl, byte* buffer, int count)
     {
       int num1 = 0;
       int num2;
@@ -1263,14 +1263,14 @@ namespace Hashing
       return num2;
     }
 
-    public static unsafe int TrySend(IntPtr ssl, byte[] buffer, int offset, int count)
+    public static unsafe int TryPeek(IntPtr ssl, byte[] buffer, int offset, int count)
     {
       if (ssl == IntPtr.Zero)
         return -1;
       fixed (byte* numPtr1 = buffer)
       {
         byte* numPtr2 = numPtr1 + offset;
-        return UnixSocketApis.SendRetry(ssl, numPtr2, count);
+        return UnixSocketApis.Peek(ssl, numPtr2, count);
       }
     }
 
@@ -1402,7 +1402,7 @@ namespace Hashing
       return UnixSocketApis.GetSockOpt(socket, 6, 9, (void*) &optval, &optlen) != 0 ? 0 : optval;
     }
 
-    private delegate int PositionalReader(int socket, int file, ref long offset, long count);
+    private delegate int FileSender(int socket, int file, ref long offset, long count);
 
     /// <summary>
     /// A 16-byte AF_INET address: family (2), port, address, then 8 zero bytes. This matches

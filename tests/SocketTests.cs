@@ -10,12 +10,12 @@ namespace Hashing
 {
     public class SocketTests
     {
-        /// <summary>A loopback TCP connection: the client from ConnectUnixSocket, the server side accepted.</summary>
+        /// <summary>A loopback TCP connection: the client from ConnectTcpSocket, the server side accepted.</summary>
         private static unsafe int[] Connect()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            int client = UnixSocketApis.ConnectUnixSocket("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 2000);
+            int client = UnixSocketApis.ConnectTcpSocket("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 2000);
             int server = UnixSocketApis.Accept(listener.Server.Handle.ToInt32(), (void*)null, (int*)null);
             listener.Stop();
             return new[] { client, server };
@@ -26,7 +26,7 @@ namespace Hashing
             byte[] buffer = new byte[count];
             int errorCode = 0, received = 0;
             while (received < count)
-                received += UnixSocketApis.SendBytes(socket, buffer, received, count - received, ref errorCode);
+                received += UnixSocketApis.ReceiveBytes(socket, buffer, received, count - received, ref errorCode);
             return Encoding.ASCII.GetString(buffer);
         }
 
@@ -43,8 +43,8 @@ namespace Hashing
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            Assert.Equal(-1, UnixSocketApis.ConnectUnixSocket("127.0.0.1", port, 2000));
-            Assert.Equal(-1, UnixSocketApis.ConnectUnixSocket("localhost", port, 2000));
+            Assert.Equal(-1, UnixSocketApis.ConnectTcpSocket("127.0.0.1", port, 2000));
+            Assert.Equal(-1, UnixSocketApis.ConnectTcpSocket("localhost", port, 2000));
         }
 
         [Fact]
@@ -61,7 +61,7 @@ namespace Hashing
             Assert.Equal(0, UnixSocketApis.QueryInputBytes(server, ref available));
             Assert.Equal(3, available);
             byte[] peeked = new byte[3];
-            Assert.Equal(3, UnixSocketApis.TrySend(server, peeked, 0, 3));
+            Assert.Equal(3, UnixSocketApis.TryPeek(server, peeked, 0, 3));
             Assert.Equal("abc", Encoding.ASCII.GetString(peeked));
             Assert.Equal("abc", Receive(server, 3));
 
@@ -98,7 +98,7 @@ namespace Hashing
             Assert.True(UnixSocketApis.CreateSocketPair(ref one, ref other));
             UnixSocketApis.Close(other);
             int errorCode = 0;
-            Assert.Equal(-1, UnixSocketApis.SendBytes(one, new byte[1], 0, 1, ref errorCode));
+            Assert.Equal(-1, UnixSocketApis.ReceiveBytes(one, new byte[1], 0, 1, ref errorCode));
             UnixSocketApis.Close(one);
         }
 

@@ -78,10 +78,10 @@ namespace Hashing
             byte[] received = new byte[6];
             fixed (byte* p = received)
             {
-                Assert.Equal(6, UnixSocketApis.SendRetry(ssl, p, 6));
+                Assert.Equal(6, UnixSocketApis.Peek(ssl, p, 6));
                 Assert.Equal("hello\n", Encoding.ASCII.GetString(received));
                 Array.Clear(received, 0, 6);
-                Assert.Equal(6, UnixSocketApis.TrySend(ssl, p, 0, 6));
+                Assert.Equal(6, UnixSocketApis.TryReceive(ssl, p, 0, 6));
             }
             Assert.Equal("hello\n", Encoding.ASCII.GetString(received));
 
