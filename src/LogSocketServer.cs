@@ -33,10 +33,10 @@ namespace Hashing {
         private LogSocketServer()
         {
             // make sure socket deleted
-            if (File.Exists("/var/run/jexus/jwslog_socket")) {
+            if (File.Exists(Server.LogSocketPath)) {
                 try {
-                    Unlink("/var/run/jexus/jwslog_socket");
-                    File.Delete("/var/run/jexus/jwslog_socket");
+                    Unlink(Server.LogSocketPath);
+                    File.Delete(Server.LogSocketPath);
                 } catch {}
             }
 
@@ -67,9 +67,9 @@ namespace Hashing {
         public void StartListening()
         {
             // create server socket
-            socketFd = UnixSocketApis.BindUnixSocket("/var/run/jexus/jwslog_socket");
+            socketFd = UnixSocketApis.BindUnixSocket(Server.LogSocketPath);
             if (socketFd == 0) throw new Exception("Create socket error.");
-            Syscall.chmod("/var/run/jexus/jwslog_socket", FilePermissions.S_IFSOCK | FilePermissions.ACCESSPERMS);
+            Syscall.chmod(Server.LogSocketPath, FilePermissions.S_IFSOCK | FilePermissions.ACCESSPERMS);
             if (serverThread != null) { // created already
                 try {
 					serverThread.Abort();
@@ -101,7 +101,7 @@ namespace Hashing {
         {
             stopRequested = true;
             if (socketFd != 0) {
-                try { UnixSocketApis.Shutdown(socketFd,2); UnixSocketApis.Close(socketFd); }
+                try { UnixSocketApis.Shutdown(socketFd,UnixSocketApis.ShutdownReadWrite); UnixSocketApis.Close(socketFd); }
                 catch {}
                 socketFd = 0;
             }
@@ -124,10 +124,10 @@ namespace Hashing {
                 try { hf.Dispose();} catch {}
             }
             // make sure socket deleted
-            if (File.Exists("/var/run/jexus/jwslog_socket")) {
+            if (File.Exists(Server.LogSocketPath)) {
                 try {
-                    Unlink("/var/run/jexus/jwslog_socket");
-                    File.Delete("/var/run/jexus/jwslog_socket");
+                    Unlink(Server.LogSocketPath);
+                    File.Delete(Server.LogSocketPath);
                 } catch {}
             }
         }

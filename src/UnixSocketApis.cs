@@ -18,7 +18,7 @@ namespace Hashing
     public const ushort AfInet = 2;
     public const ushort AfSnaFamily = 23;
     public const int SockBufferUnit = 4;
-    public const int ShutdownWriteHow = 2;
+    public const int ShutdownReadWrite = 2;
     public const int EAgain = 11;
     public const int FcntlGetFlags = 3;
     public const int FcntlGetFd = 1;
@@ -384,10 +384,10 @@ namespace Hashing
     {
       string str = "/tmp/" + Guid.NewGuid().ToString("N");
       byte[] bytes = Encoding.ASCII.GetBytes(str);
-      int fd = UnixSocketApis.Socket(1, (int) UnixSocketApis.SockDgram, 0);
+      int fd = UnixSocketApis.Socket(UnixSocketApis.PfUnix, (int) UnixSocketApis.SockDgram, 0);
       byte[] name = new byte[110];
       fixed (byte* numPtr = name)
-        *(short*) numPtr = (short) 1;
+        *(short*) numPtr = (short) UnixSocketApis.AfUnix;
       Buffer.BlockCopy((Array) bytes, 0, (Array) name, 2, bytes.Length);
       int num = UnixSocketApis.Bind(fd, name, 110U);
       // The descriptor is closed before the socket file is removed. The delete may fail, or find
@@ -483,13 +483,13 @@ namespace Hashing
       byte[] address = new byte[2 + num];
       if (UnixSocketApis.SunPathLayout == 0)
       {
-        address[0] = (byte) 1;
+        address[0] = (byte) UnixSocketApis.AfUnix;
         address[1] = (byte) 0;
       }
       else
       {
         address[0] = (byte) 0;
-        address[1] = (byte) 1;
+        address[1] = (byte) UnixSocketApis.AfUnix;
       }
       Buffer.BlockCopy((Array) bytes, 0, (Array) address, 2, bytes.Length);
       address[address.Length - 1] = (byte) 0;
@@ -499,7 +499,7 @@ namespace Hashing
     public static int BindUnixSocket(string path)
     {
       byte[] name = UnixSocketApis.BuildSunPath(path);
-      int fd = UnixSocketApis.Socket(1, (int) UnixSocketApis.SockDgram, 0);
+      int fd = UnixSocketApis.Socket(UnixSocketApis.PfUnix, (int) UnixSocketApis.SockDgram, 0);
       // Descriptors below 3 count as failure, so a -1 error and the standard stream numbers 0-2
       // are both rejected.
       if (fd < 3)
@@ -525,7 +525,7 @@ namespace Hashing
       int fd1 = 0;
       int result = 0;
       Errno errno = 0;
-      if ((fd1 = UnixSocketApis.Socket(2, (int) UnixSocketApis.SockStream, 0)) < 3)
+      if ((fd1 = UnixSocketApis.Socket(UnixSocketApis.AfInet, (int) UnixSocketApis.SockStream, 0)) < 3)
         return -1;
       // Passing blocking=false sets O_NONBLOCK. Connect can then return EINPROGRESS and completion
       // is awaited with poll instead of blocking.
@@ -611,7 +611,7 @@ namespace Hashing
     public static bool CreateSocketPair(ref int first, ref int second)
     {
       int[] numArray = new int[2];
-      if (UnixSocketApis.SocketPair(1, (int) UnixSocketApis.SockStream, 0, numArray) != 0)
+      if (UnixSocketApis.SocketPair(UnixSocketApis.PfUnix, (int) UnixSocketApis.SockStream, 0, numArray) != 0)
         return false;
       first = numArray[0];
       second = numArray[1];
@@ -735,14 +735,14 @@ namespace Hashing
       int num = 0;
       if (enabled)
         num = 1;
-      return UnixSocketApis.SetSockOpt(socket, 6, UnixSocketApis.TcpNoDelay, (void*) &num, 4);
+      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpNoDelay, (void*) &num, 4);
     }
 
     public static unsafe int GetNoDelay(int socket, ref bool enabled)
     {
       int optval = 0;
       int length = Marshal.SizeOf((object) optval);
-      int num1 = UnixSocketApis.GetSockOpt(socket, 6, UnixSocketApis.TcpNoDelay, (void*) &optval, &length);
+      int num1 = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpNoDelay, (void*) &optval, &length);
       int num2 = optval != 0 ? 1 : 0;
       enabled = num2 != 0;
       return num1;
@@ -787,7 +787,7 @@ namespace Hashing
       int num = 0;
       if (enabled)
         num = 1;
-      return UnixSocketApis.SetSockOpt(socket, 6, UnixSocketApis.TcpCork, (void*) &num, IntPtr.Size);
+      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpCork, (void*) &num, IntPtr.Size);
     }
 
     public static unsafe int GetCork(int socket, ref bool enabled)
@@ -796,7 +796,7 @@ namespace Hashing
         return -1;
       int optval = 0;
       int optlen = IntPtr.Size;
-      int num = UnixSocketApis.GetSockOpt(socket, 6, UnixSocketApis.TcpCork, (void*) &optval, &optlen);
+      int num = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpCork, (void*) &optval, &optlen);
       enabled = optval != 0;
       return num;
     }
@@ -1378,18 +1378,18 @@ namespace Hashing
         return 0;
       int optval = 0;
       int optlen = 4;
-      if (UnixSocketApis.GetSockOpt(socket, 6, 9, (void*) &optval, &optlen) != 0)
+      if (UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, (void*) &optval, &optlen) != 0)
         return 0;
       // The value is only ever raised, never lowered. If the current value is already at least the
       // requested one, it is returned unchanged.
       if (optval >= seconds)
         return optval;
       optval = seconds;
-      UnixSocketApis.SetSockOpt(socket, 6, 9, (void*) &optval, 4);
+      UnixSocketApis.SetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, (void*) &optval, 4);
       optval = 0;
       // The value is read back after setting, so the return shows what the kernel accepted, or 0
       // if the read fails.
-      UnixSocketApis.GetSockOpt(socket, 6, 9, (void*) &optval, &optlen);
+      UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, (void*) &optval, &optlen);
       return optval;
     }
 
@@ -1399,7 +1399,7 @@ namespace Hashing
         return 0;
       int optval = 0;
       int optlen = 4;
-      return UnixSocketApis.GetSockOpt(socket, 6, 9, (void*) &optval, &optlen) != 0 ? 0 : optval;
+      return UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, (void*) &optval, &optlen) != 0 ? 0 : optval;
     }
 
     private delegate int FileSender(int socket, int file, ref long offset, long count);
@@ -1422,7 +1422,7 @@ namespace Hashing
           throw new ArgumentException(nameof (host));
         byte[] addressBytes = ipAddress.GetAddressBytes();
         this.padding = 0L;
-        this.family = (short) 2;
+        this.family = (short) UnixSocketApis.AfInet;
         // Address bytes are copied in the order GetAddressBytes returns them (network order),
         // without a swap.
         fixed (byte* numPtr = addressBytes)
@@ -1433,7 +1433,7 @@ namespace Hashing
       internal SockAddrIn(uint hostAddress, ushort portNumber)
       {
         this.padding = 0L;
-        this.family = (short) 2;
+        this.family = (short) UnixSocketApis.AfInet;
         // A numeric address is byte-swapped, unlike the string constructor above.
         this.address = UnixSocketApis.HostToNetwork(hostAddress);
         this.port = UnixSocketApis.HostToNetwork(portNumber);
