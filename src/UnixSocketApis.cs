@@ -177,14 +177,14 @@ namespace Hashing
 
     static UnixSocketApis()
     {
-      UnixSocketApis.SockStream = (ushort) 1;
-      UnixSocketApis.SockDgram = (ushort) 2;
+      UnixSocketApis.SockStream = 1;
+      UnixSocketApis.SockDgram = 2;
       UnixSocketApis.TcpNoDelay = 1;
       UnixSocketApis.TcpCork = 3;
       UnixSocketApis.MsgOob = 1;
       UnixSocketApis.MsgPeek = 2;
       UnixSocketApis.MsgWaitAll = 256;
-      UnixSocketApis.ONonBlock = (ushort) 2048;
+      UnixSocketApis.ONonBlock = 2048;
       UnixSocketApis.SoSndBuf = 4097;
       UnixSocketApis.SoRcvBuf = 4098;
       UnixSocketApis.SoReuseAddr = 4;
@@ -192,17 +192,17 @@ namespace Hashing
       UnixSocketApis.SoRcvTimeo = 4102;
       UnixSocketApis.SoLinger = 128;
       UnixSocketApis.SoError = 4;
-      UnixSocketApis.SolSocket = (ushort) 1;
+      UnixSocketApis.SolSocket = 1;
       UnixSocketApis.MsgDontWait = 16384;
       UnixSocketApis.SendFileImplementation = new UnixSocketApis.FileSender(UnixSocketApis.SendFileLinux);
-      UnixSocketApis.LogHandler = (Action<string>) null;
+      UnixSocketApis.LogHandler = null;
       UnixSocketApis.SunPathLayout = UnixSocketApis.DetectSunPathLayout();
       // When Platform.IsLinux() is false, the alternate flag values and the BSD-style sendfile
       // replace the defaults set above. The os.def file below can still override both sets.
       if (!Platform.IsLinux())
       {
         UnixSocketApis.MsgDontWait = 131072;
-        UnixSocketApis.ONonBlock = (ushort) 4;
+        UnixSocketApis.ONonBlock = 4;
         UnixSocketApis.SolSocket = ushort.MaxValue;
         UnixSocketApis.SoSndBuf = 4097;
         UnixSocketApis.SoRcvBuf = 4098;
@@ -221,7 +221,7 @@ namespace Hashing
       {
         using (FileStream fileStream = File.Open(path, FileMode.Open, FileAccess.Read))
         {
-          using (StreamReader streamReader = new StreamReader((Stream) fileStream))
+          using (StreamReader streamReader = new StreamReader(fileStream))
           {
             for (string str1 = streamReader.ReadLine(); str1 != null; str1 = streamReader.ReadLine())
             {
@@ -384,11 +384,11 @@ namespace Hashing
     {
       string str = "/tmp/" + Guid.NewGuid().ToString("N");
       byte[] bytes = Encoding.ASCII.GetBytes(str);
-      int fd = UnixSocketApis.Socket(UnixSocketApis.PfUnix, (int) UnixSocketApis.SockDgram, 0);
+      int fd = UnixSocketApis.Socket(UnixSocketApis.PfUnix, UnixSocketApis.SockDgram, 0);
       byte[] name = new byte[110];
       fixed (byte* numPtr = name)
         *(short*) numPtr = (short) UnixSocketApis.AfUnix;
-      Buffer.BlockCopy((Array) bytes, 0, (Array) name, 2, bytes.Length);
+      Buffer.BlockCopy(bytes, 0, name, 2, bytes.Length);
       int num = UnixSocketApis.Bind(fd, name, 110U);
       // The descriptor is closed before the socket file is removed. The delete may fail, or find
       // nothing because the bind failed, so its errors are swallowed.
@@ -413,19 +413,19 @@ namespace Hashing
     /// <summary>
     /// Reverses all four bytes. For example, 0x01020304 becomes 0x04030201.
     /// </summary>
-    public static uint SwapUInt32(uint value) => value >> 24 | value >> 8 & 65280U | (value & 65280U) << 8 | (value & (uint) byte.MaxValue) << 24;
+    public static uint SwapUInt32(uint value) => value >> 24 | value >> 8 & 65280U | (value & 65280U) << 8 | (value & byte.MaxValue) << 24;
 
     public static ushort HostToNetwork(ushort value) => UnixSocketApis.SwapUInt16(value);
 
     /// <summary>
     /// Swaps the two bytes. For example, port 8080 (0x1F90) becomes 0x901F.
     /// </summary>
-    public static ushort SwapUInt16(ushort value) => (ushort) ((value >> 8) + ((value & (int) byte.MaxValue) << 8));
+    public static ushort SwapUInt16(ushort value) => (ushort) ((value >> 8) + ((value & byte.MaxValue) << 8));
 
     public static unsafe int QueryInputBytes(int socket, ref int available)
     {
       int optlen = 0;
-      int num = UnixSocketApis.Ioctl(socket, Platform.IsLinux() ? 21531 : 1074030207, (void*) &optlen);
+      int num = UnixSocketApis.Ioctl(socket, Platform.IsLinux() ? 21531 : 1074030207, &optlen);
       available = optlen;
       return num;
     }
@@ -484,22 +484,22 @@ namespace Hashing
       if (UnixSocketApis.SunPathLayout == 0)
       {
         address[0] = (byte) UnixSocketApis.AfUnix;
-        address[1] = (byte) 0;
+        address[1] = 0;
       }
       else
       {
-        address[0] = (byte) 0;
+        address[0] = 0;
         address[1] = (byte) UnixSocketApis.AfUnix;
       }
-      Buffer.BlockCopy((Array) bytes, 0, (Array) address, 2, bytes.Length);
-      address[address.Length - 1] = (byte) 0;
+      Buffer.BlockCopy(bytes, 0, address, 2, bytes.Length);
+      address[address.Length - 1] = 0;
       return address;
     }
 
     public static int BindUnixSocket(string path)
     {
       byte[] name = UnixSocketApis.BuildSunPath(path);
-      int fd = UnixSocketApis.Socket(UnixSocketApis.PfUnix, (int) UnixSocketApis.SockDgram, 0);
+      int fd = UnixSocketApis.Socket(UnixSocketApis.PfUnix, UnixSocketApis.SockDgram, 0);
       // Descriptors below 3 count as failure, so a -1 error and the standard stream numbers 0-2
       // are both rejected.
       if (fd < 3)
@@ -525,7 +525,7 @@ namespace Hashing
       int fd1 = 0;
       int result = 0;
       Errno errno = 0;
-      if ((fd1 = UnixSocketApis.Socket(UnixSocketApis.AfInet, (int) UnixSocketApis.SockStream, 0)) < 3)
+      if ((fd1 = UnixSocketApis.Socket(UnixSocketApis.AfInet, UnixSocketApis.SockStream, 0)) < 3)
         return -1;
       // Passing blocking=false sets O_NONBLOCK. Connect can then return EINPROGRESS and completion
       // is awaited with poll instead of blocking.
@@ -574,7 +574,7 @@ namespace Hashing
             int optlen = 4;
             // POLLOUT alone does not prove success. SO_ERROR holds the result of the asynchronous
             // connect, and any nonzero value there means the connect failed.
-            UnixSocketApis.GetSockOpt(fd1, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoError, (void*) &socketError, &optlen);
+            UnixSocketApis.GetSockOpt(fd1, UnixSocketApis.SolSocket, UnixSocketApis.SoError, &socketError, &optlen);
             if (socketError != 0)
             {
               UnixSocketApis.Close(fd1);
@@ -602,7 +602,7 @@ namespace Hashing
         // next attempt.
         numArray[0].fd = fd1;
         numArray[0].events = PollEvents.POLLOUT;
-        numArray[0].revents = (PollEvents) 0;
+        numArray[0].revents = 0;
       }
       UnixSocketApis.Close(fd1);
       return -1;
@@ -611,7 +611,7 @@ namespace Hashing
     public static bool CreateSocketPair(ref int first, ref int second)
     {
       int[] numArray = new int[2];
-      if (UnixSocketApis.SocketPair(UnixSocketApis.PfUnix, (int) UnixSocketApis.SockStream, 0, numArray) != 0)
+      if (UnixSocketApis.SocketPair(UnixSocketApis.PfUnix, UnixSocketApis.SockStream, 0, numArray) != 0)
         return false;
       first = numArray[0];
       second = numArray[1];
@@ -624,14 +624,14 @@ namespace Hashing
     public static unsafe int SetSendBufferSize(int socket, int size)
     {
       int optlen = Marshal.SizeOf((object) size);
-      return UnixSocketApis.SetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoSndBuf, (void*) &size, optlen);
+      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoSndBuf, &size, optlen);
     }
 
     public static unsafe int GetSendBufferSize(int socket, ref int size)
     {
       int optval = 0;
       int optlen = Marshal.SizeOf((object) optval);
-      int num = UnixSocketApis.GetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoSndBuf, (void*) &optval, &optlen);
+      int num = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoSndBuf, &optval, &optlen);
       size = optval;
       return num;
     }
@@ -639,14 +639,14 @@ namespace Hashing
     public static unsafe int SetReceiveBufferSize(int socket, int size)
     {
       int optlen = Marshal.SizeOf((object) size);
-      return UnixSocketApis.SetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoRcvBuf, (void*) &size, optlen);
+      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoRcvBuf, &size, optlen);
     }
 
     public static unsafe int GetReceiveBufferSize(int socket, ref int size)
     {
       int optval = 0;
       int optlen = Marshal.SizeOf((object) optval);
-      int num = UnixSocketApis.GetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoRcvBuf, (void*) &optval, &optlen);
+      int num = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoRcvBuf, &optval, &optlen);
       size = optval;
       return num;
     }
@@ -666,7 +666,7 @@ namespace Hashing
       long num4 = num1 * 1000L;
       optval.tv_sec = num2;
       optval.tv_usec = num4;
-      return UnixSocketApis.SetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoSndTimeo, (void*) &optval, Marshal.SizeOf((object) optval));
+      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoSndTimeo, &optval, Marshal.SizeOf((object) optval));
     }
 
     public static unsafe int GetSendTimeout(int socket, ref long milliseconds)
@@ -675,7 +675,7 @@ namespace Hashing
       optval.tv_sec = 0L;
       optval.tv_usec = 0L;
       int optlen = Marshal.SizeOf((object) optval);
-      int num1 = UnixSocketApis.GetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoSndTimeo, (void*) &optval, &optlen);
+      int num1 = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoSndTimeo, &optval, &optlen);
       // The inverse conversion: tv_sec*1000 + tv_usec/1000. For example, 2 s and 500000 µs give
       // 2500 ms. Sub-millisecond parts are truncated.
       long num2 = (long) (int) (optval.tv_usec / 1000L) + optval.tv_sec * 1000L;
@@ -697,7 +697,7 @@ namespace Hashing
       optval.tv_sec = num1;
       optval.tv_usec = num4;
       int length = Marshal.SizeOf((object) optval);
-      return UnixSocketApis.SetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoRcvTimeo, (void*) &optval, length);
+      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoRcvTimeo, &optval, length);
     }
 
     public static unsafe int GetReceiveTimeout(int socket, ref long milliseconds)
@@ -706,7 +706,7 @@ namespace Hashing
       optval.tv_sec = 0L;
       optval.tv_usec = 0L;
       int optlen = Marshal.SizeOf((object) optval);
-      int num1 = UnixSocketApis.GetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoRcvTimeo, (void*) &optval, &optlen);
+      int num1 = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoRcvTimeo, &optval, &optlen);
       long num2 = (long) (int) (optval.tv_usec / 1000L) + optval.tv_sec * 1000L;
       milliseconds = num2;
       return num1;
@@ -717,14 +717,14 @@ namespace Hashing
       int num = 0;
       if (enabled)
         num = 1;
-      return UnixSocketApis.SetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoReuseAddr, (void*) &num, 4);
+      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoReuseAddr, &num, 4);
     }
 
     public static unsafe int GetReuseAddress(int socket, ref bool enabled)
     {
       int optval = 0;
       int optlen = 4;
-      int num1 = UnixSocketApis.GetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoReuseAddr, (void*) &optval, &optlen);
+      int num1 = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoReuseAddr, &optval, &optlen);
       int num2 = optval != 0 ? 1 : 0;
       enabled = num2 != 0;
       return num1;
@@ -735,14 +735,14 @@ namespace Hashing
       int num = 0;
       if (enabled)
         num = 1;
-      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpNoDelay, (void*) &num, 4);
+      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpNoDelay, &num, 4);
     }
 
     public static unsafe int GetNoDelay(int socket, ref bool enabled)
     {
       int optval = 0;
       int length = Marshal.SizeOf((object) optval);
-      int num1 = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpNoDelay, (void*) &optval, &length);
+      int num1 = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpNoDelay, &optval, &length);
       int num2 = optval != 0 ? 1 : 0;
       enabled = num2 != 0;
       return num1;
@@ -754,7 +754,7 @@ namespace Hashing
       optval.LingerTime = seconds;
       optval.Enabled = enabled ? 1 : 0;
       int length = Marshal.SizeOf((object) optval);
-      return UnixSocketApis.SetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoLinger, (void*) &optval, length);
+      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoLinger, &optval, length);
     }
 
     public static unsafe int GetLinger(int socket, ref LingerOption option)
@@ -768,7 +768,7 @@ namespace Hashing
       int num;
       fixed (byte* numPtr = numArray)
       {
-        num = UnixSocketApis.GetSockOpt(socket, (int) UnixSocketApis.SolSocket, UnixSocketApis.SoLinger, (void*) numPtr, &length);
+        num = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoLinger, numPtr, &length);
         enabled = *(int*) numPtr;
         lingerTime = *(int*) (numPtr + 4);
       }
@@ -787,7 +787,7 @@ namespace Hashing
       int num = 0;
       if (enabled)
         num = 1;
-      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpCork, (void*) &num, IntPtr.Size);
+      return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpCork, &num, IntPtr.Size);
     }
 
     public static unsafe int GetCork(int socket, ref bool enabled)
@@ -796,7 +796,7 @@ namespace Hashing
         return -1;
       int optval = 0;
       int optlen = IntPtr.Size;
-      int num = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpCork, (void*) &optval, &optlen);
+      int num = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpCork, &optval, &optlen);
       enabled = optval != 0;
       return num;
     }
@@ -808,7 +808,7 @@ namespace Hashing
     public static int SetNonBlocking(int socket, bool blocking)
     {
       int a = Syscall.fcntl(socket, FcntlCommand.F_GETFL, 0L);
-      return !blocking ? Syscall.fcntl(socket, FcntlCommand.F_SETFL, (long) (a | (int) UnixSocketApis.ONonBlock)) : Syscall.fcntl(socket, FcntlCommand.F_SETFL, (long) (a & ~(int) UnixSocketApis.ONonBlock));
+      return !blocking ? Syscall.fcntl(socket, FcntlCommand.F_SETFL, a | UnixSocketApis.ONonBlock) : Syscall.fcntl(socket, FcntlCommand.F_SETFL, a & ~UnixSocketApis.ONonBlock);
     }
 
     public static int GetNonBlocking(int socket, ref bool blocking)
@@ -816,7 +816,7 @@ namespace Hashing
       int num = Syscall.fcntl(socket, FcntlCommand.F_GETFL, 0L);
       // The reported value is true when O_NONBLOCK is absent. The return value is the raw flag
       // word, or -1 on failure.
-      blocking = (num & (int) UnixSocketApis.ONonBlock) != (int) UnixSocketApis.ONonBlock;
+      blocking = (num & UnixSocketApis.ONonBlock) != UnixSocketApis.ONonBlock;
       return num;
     }
 
@@ -840,7 +840,7 @@ namespace Hashing
       {
         int sent = UnixSocketApis.SendFileWithOffset(socket, file, ref offset, count);
         if (sent > 0)
-          count = count - (long) sent;
+          count = count - sent;
         return sent;
       }
       // Corking holds back the header so it can leave in the same segments as the start of the
@@ -878,7 +878,7 @@ namespace Hashing
         return -1;
       // count tracks only the file part. The header part is tracked by headerOffset and
       // headerCount.
-      count = count - (long) num3;
+      count = count - num3;
       return num2 + num3;
     }
 
@@ -894,12 +894,12 @@ namespace Hashing
       {
         if (offset > 0L)
           Syscall.lseek(file, offset, SeekFlags.SEEK_SET);
-        long num1 = Syscall.read(file, (void*) numPtr, (ulong) buffer.Length);
+        long num1 = Syscall.read(file, numPtr, (ulong) buffer.Length);
         if (num1 < 1L)
           return -1;
         // The send is non-blocking, so fewer bytes than were read may go out. offset advances only
         // by what was sent, and the next call seeks back to resend the rest.
-        long num2 = (long) UnixSocketApis.SendBytes(socket, numPtr, 0, (int) num1);
+        long num2 = UnixSocketApis.SendBytes(socket, numPtr, 0, (int) num1);
         if (num2 < 0L)
           return -1;
         offset = offset + num2;
@@ -933,7 +933,7 @@ namespace Hashing
       int num1 = UnixSocketApis.ReadFileChunk(ssl, file, ref offset, count);
       if (num1 < 0)
         return -1;
-      count = count - (long) num1;
+      count = count - num1;
       return num1;
     }
 
@@ -946,10 +946,10 @@ namespace Hashing
       {
         if (offset > 0L)
           Syscall.lseek(file, offset, SeekFlags.SEEK_SET);
-        long num1 = Syscall.read(file, (void*) numPtr, (ulong) buffer.Length);
+        long num1 = Syscall.read(file, numPtr, (ulong) buffer.Length);
         if (num1 < 1L)
           return -1;
-        long num2 = (long) UnixSocketApis.SendBytes(ssl, numPtr, 0, (int) num1);
+        long num2 = UnixSocketApis.SendBytes(ssl, numPtr, 0, (int) num1);
         if (num2 < 0L)
           return -1;
         offset = offset + num2;
@@ -981,7 +981,7 @@ namespace Hashing
       // This clamp is slightly lower than the Linux one, 2147482623 against 2147483646.
       if (IntPtr.Size < 8 && count > 2147482623L)
         count = 2147482623L;
-      long num1 = (long) UnixSocketApis.NativeSendFile(file, socket, offset, (IntPtr) count, (void*) null, &num, 0);
+      long num1 = UnixSocketApis.NativeSendFile(file, socket, offset, (IntPtr) count, null, &num, 0);
       // The call can fail after sending part of the data. Whenever sentBytes is positive, those
       // bytes count and offset advances by them.
       if (num1 >= 0L || num > 0L)
@@ -1073,18 +1073,18 @@ namespace Hashing
       int num1 = 0;
       if (firstCount > 0)
       {
-        vectors[num1].Base = (void*) (first + firstOffset);
+        vectors[num1].Base = first + firstOffset;
         vectors[num1].Length = (UIntPtr) (ulong) firstCount;
         ++num1;
       }
       if (secondCount > 0)
       {
-        vectors[num1].Base = (void*) (second + secondOffset);
+        vectors[num1].Base = second + secondOffset;
         vectors[num1].Length = (UIntPtr) (ulong) secondCount;
       }
       int num2;
       fixed (UnixSocketApis.IoVector* numPtr = vectors)
-        num2 = UnixSocketApis.WriteV(socket, (void*) numPtr, length);
+        num2 = UnixSocketApis.WriteV(socket, numPtr, length);
       if (num2 == 0)
         return 0;
       // Splits the bytes written across the two regions. For example, with firstCount 10,
@@ -1279,8 +1279,8 @@ namespace Hashing
       // The timeout is clamped to between 20 and 65535 ms.
       if (timeout < 20)
         timeout = 20;
-      if (timeout > (int) ushort.MaxValue)
-        timeout = (int) ushort.MaxValue;
+      if (timeout > ushort.MaxValue)
+        timeout = ushort.MaxValue;
       Pollfd[] pollfdArray = new Pollfd[1];
       pollfdArray[0].fd = socket;
       pollfdArray[0].events = PollEvents.POLLIN | PollEvents.POLLHUP;
@@ -1363,7 +1363,7 @@ namespace Hashing
       int length = numArray.Length;
       fixed (byte* numPtr = numArray)
       {
-        if (UnixSocketApis.GetPeerName(socket, (IntPtr) (void*) numPtr, ref length) != 0 && UnixSocketApis.IsFatalError(Stdlib.GetLastError()))
+        if (UnixSocketApis.GetPeerName(socket, (IntPtr) numPtr, ref length) != 0 && UnixSocketApis.IsFatalError(Stdlib.GetLastError()))
           return false;
         if (UnixSocketApis.Send(socket, numPtr, IntPtr.Zero, UnixSocketApis.MsgDontWait) != 0 && UnixSocketApis.IsFatalError(Stdlib.GetLastError()))
           return false;
@@ -1378,18 +1378,18 @@ namespace Hashing
         return 0;
       int optval = 0;
       int optlen = 4;
-      if (UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, (void*) &optval, &optlen) != 0)
+      if (UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, &optval, &optlen) != 0)
         return 0;
       // The value is only ever raised, never lowered. If the current value is already at least the
       // requested one, it is returned unchanged.
       if (optval >= seconds)
         return optval;
       optval = seconds;
-      UnixSocketApis.SetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, (void*) &optval, 4);
+      UnixSocketApis.SetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, &optval, 4);
       optval = 0;
       // The value is read back after setting, so the return shows what the kernel accepted, or 0
       // if the read fails.
-      UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, (void*) &optval, &optlen);
+      UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, &optval, &optlen);
       return optval;
     }
 
@@ -1399,7 +1399,7 @@ namespace Hashing
         return 0;
       int optval = 0;
       int optlen = 4;
-      return UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, (void*) &optval, &optlen) != 0 ? 0 : optval;
+      return UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, 9, &optval, &optlen) != 0 ? 0 : optval;
     }
 
     private delegate int FileSender(int socket, int file, ref long offset, long count);
