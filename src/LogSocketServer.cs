@@ -161,8 +161,7 @@ namespace Hashing {
                     WriteServerLog(bf, count);
                 }
                 else if (bf[0] == 0x02) {
-                    byte l = bf[1];
-                    WriteSiteLog(l,count,bf);
+                    WriteSiteLog(bf[1],count,bf);
                 }
             }
         }

@@ -128,8 +128,7 @@ namespace Hashing
     [MethodImpl(MethodImplOptions.Synchronized)]  //加锁
     public static void AppendLogLine(string path, string text)
     {
-      string path1 = path;
-      if (string.IsNullOrEmpty(path1) || path1.Trim() == "") return;
+      if (string.IsNullOrEmpty(path) || path.Trim() == "") return;
       if (string.IsNullOrEmpty(text) || text.Trim() == "") return;
 
       string now = DateTime.Now.ToString("MM-dd HH:mm:ss");
@@ -137,7 +136,7 @@ namespace Hashing
       FileInfo info;
       try
       {
-        info = new FileInfo(path1);
+        info = new FileInfo(path);
       }
       catch
       {

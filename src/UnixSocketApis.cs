@@ -654,18 +654,16 @@ namespace Hashing
     public static unsafe int SetSendTimeout(int socket, long milliseconds)
     {
       Timeval optval = new Timeval();
-      long num1 = milliseconds;
-      long num2 = 0;
+      long seconds = 0;
       // Splits milliseconds into a timeval. For example, 2500 ms gives tv_sec 2 and tv_usec
       // 500000. Values under 1000 go wholly into tv_usec, so 750 ms gives 0 s and 750000 µs.
-      if (num1 >= 1000L)
+      if (milliseconds >= 1000L)
       {
-        num2 = num1 / 1000L;
-        num1 -= num2 * 1000L;
+        seconds = milliseconds / 1000L;
+        milliseconds -= seconds * 1000L;
       }
-      long num4 = num1 * 1000L;
-      optval.tv_sec = num2;
-      optval.tv_usec = num4;
+      optval.tv_sec = seconds;
+      optval.tv_usec = milliseconds * 1000L;
       return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoSndTimeo, &optval, Marshal.SizeOf((object) optval));
     }
 
@@ -675,27 +673,24 @@ namespace Hashing
       optval.tv_sec = 0L;
       optval.tv_usec = 0L;
       int optlen = Marshal.SizeOf((object) optval);
-      int num1 = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoSndTimeo, &optval, &optlen);
+      int result = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoSndTimeo, &optval, &optlen);
       // The inverse conversion: tv_sec*1000 + tv_usec/1000. For example, 2 s and 500000 µs give
       // 2500 ms. Sub-millisecond parts are truncated.
-      long num2 = (long) (int) (optval.tv_usec / 1000L) + optval.tv_sec * 1000L;
-      milliseconds = num2;
-      return num1;
+      milliseconds = (int) (optval.tv_usec / 1000L) + optval.tv_sec * 1000L;
+      return result;
     }
 
     public static unsafe int SetReceiveTimeout(int socket, long milliseconds)
     {
       Timeval optval = new Timeval();
-      long num1 = 0;
-      long num3 = milliseconds;
-      if (num3 >= 1000L)
+      long seconds = 0;
+      if (milliseconds >= 1000L)
       {
-        num1 = num3 / 1000L;
-        num3 -= num1 * 1000L;
+        seconds = milliseconds / 1000L;
+        milliseconds -= seconds * 1000L;
       }
-      long num4 = num3 * 1000L;
-      optval.tv_sec = num1;
-      optval.tv_usec = num4;
+      optval.tv_sec = seconds;
+      optval.tv_usec = milliseconds * 1000L;
       int length = Marshal.SizeOf((object) optval);
       return UnixSocketApis.SetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoRcvTimeo, &optval, length);
     }
@@ -706,10 +701,9 @@ namespace Hashing
       optval.tv_sec = 0L;
       optval.tv_usec = 0L;
       int optlen = Marshal.SizeOf((object) optval);
-      int num1 = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoRcvTimeo, &optval, &optlen);
-      long num2 = (long) (int) (optval.tv_usec / 1000L) + optval.tv_sec * 1000L;
-      milliseconds = num2;
-      return num1;
+      int result = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoRcvTimeo, &optval, &optlen);
+      milliseconds = (int) (optval.tv_usec / 1000L) + optval.tv_sec * 1000L;
+      return result;
     }
 
     public static unsafe int SetReuseAddress(int socket, bool enabled)
@@ -724,10 +718,9 @@ namespace Hashing
     {
       int optval = 0;
       int optlen = 4;
-      int num1 = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoReuseAddr, &optval, &optlen);
-      int num2 = optval != 0 ? 1 : 0;
-      enabled = num2 != 0;
-      return num1;
+      int result = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.SolSocket, UnixSocketApis.SoReuseAddr, &optval, &optlen);
+      enabled = optval != 0;
+      return result;
     }
 
     public static unsafe int SetNoDelay(int socket, bool enabled)
@@ -742,10 +735,9 @@ namespace Hashing
     {
       int optval = 0;
       int length = Marshal.SizeOf((object) optval);
-      int num1 = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpNoDelay, &optval, &length);
-      int num2 = optval != 0 ? 1 : 0;
-      enabled = num2 != 0;
-      return num1;
+      int result = UnixSocketApis.GetSockOpt(socket, UnixSocketApis.IpprotoTcp, UnixSocketApis.TcpNoDelay, &optval, &length);
+      enabled = optval != 0;
+      return result;
     }
 
     public static unsafe int SetLinger(int socket, bool enabled, int seconds)
@@ -846,40 +838,39 @@ namespace Hashing
       // Corking holds back the header so it can leave in the same segments as the start of the
       // file. On platforms where Platform.IsLinux() is false this call does nothing.
       UnixSocketApis.SetCork(socket, true);
-      int num1 = UnixSocketApis.SendBytes(socket, header, headerOffset, headerCount);
-      if (num1 > 0)
+      int headerSent = UnixSocketApis.SendBytes(socket, header, headerOffset, headerCount);
+      if (headerSent > 0)
       {
-        headerOffset = headerOffset + num1;
-        headerCount = headerCount - num1;
+        headerOffset = headerOffset + headerSent;
+        headerCount = headerCount - headerSent;
       }
       // A stalled or partial header send uncorks and returns early. The file is not touched until
       // the header is fully gone, which keeps the byte order on the wire correct.
-      if (num1 < 1 || headerCount > 0)
+      if (headerSent < 1 || headerCount > 0)
       {
         UnixSocketApis.SetCork(socket, false);
-        return num1;
+        return headerSent;
       }
-      int num2 = num1;
-      int num3;
+      int fileSent;
       // The copy path may send only part of a large file, so the socket is uncorked first to avoid
       // holding data back. On the native path, uncorking after sendfile flushes header and file
       // together.
       if (IntPtr.Size < 8 && offset > 2147483646L)
       {
         UnixSocketApis.SetCork(socket, false);
-        num3 = UnixSocketApis.SendFileWithOffset(socket, file, ref offset, count);
+        fileSent = UnixSocketApis.SendFileWithOffset(socket, file, ref offset, count);
       }
       else
       {
-        num3 = UnixSocketApis.SendFileWithOffset(socket, file, ref offset, count);
+        fileSent = UnixSocketApis.SendFileWithOffset(socket, file, ref offset, count);
         UnixSocketApis.SetCork(socket, false);
       }
-      if (num3 < 0)
+      if (fileSent < 0)
         return -1;
       // count tracks only the file part. The header part is tracked by headerOffset and
       // headerCount.
-      count = count - num3;
-      return num2 + num3;
+      count = count - fileSent;
+      return headerSent + fileSent;
     }
 
     /// <summary>
@@ -1201,7 +1192,7 @@ namespace Hashing
         return -1;
       // A count below 1 always gives -1.
       if (count < 1)
-        return count < 1 ? -1 : 0;
+        return -1;
       return OpenSslNative.ReadFully(ssl, buffer, offset, count);
     }
 
@@ -1238,11 +1229,8 @@ namespace Hashing
       // Descriptor 0 is refused with -1.
       if (socket == 0)
         return -1;
-      fixed (byte* numPtr1 = buffer)
-      {
-        byte* numPtr2 = numPtr1 + offset;
-        return UnixSocketApis.Peek(socket, numPtr2, count);
-      }
+      fixed (byte* numPtr = buffer)
+        return UnixSocketApis.Peek(socket, numPtr + offset, count);
     }
 
     public static unsafe int Peek(IntPtr ssl, byte* buffer, int count)
@@ -1267,11 +1255,8 @@ namespace Hashing
     {
       if (ssl == IntPtr.Zero)
         return -1;
-      fixed (byte* numPtr1 = buffer)
-      {
-        byte* numPtr2 = numPtr1 + offset;
-        return UnixSocketApis.Peek(ssl, numPtr2, count);
-      }
+      fixed (byte* numPtr = buffer)
+        return UnixSocketApis.Peek(ssl, numPtr + offset, count);
     }
 
     public static int WaitReadable(int socket, int timeout)
