@@ -140,7 +140,7 @@ namespace Hashing
     public static extern void SslCtxSetVerifyDepth(IntPtr ctx, int depth);
 
     [DllImport(LibSsl, EntryPoint = "SSL_CTX_set_verify", SetLastError = true)]
-    public static extern void SslCtxSetVerify(IntPtr ssl, int mode, [MarshalAs(UnmanagedType.FunctionPtr)] Func<int, IntPtr, int> verify_callback);    // int mode, int (*callback) (int, X509_STORE_CTX *)
+    public static extern void SslCtxSetVerify(IntPtr ctx, int mode, [MarshalAs(UnmanagedType.FunctionPtr)] Func<int, IntPtr, int> verify_callback);    // int mode, int (*callback) (int, X509_STORE_CTX *)
 
     [DllImport(LibSsl, EntryPoint = "SSL_CTX_check_private_key", SetLastError = true)]
     public static extern int SslCtxCheckPrivateKey(IntPtr ctx);
@@ -262,12 +262,12 @@ namespace Hashing
 
       SslCtxSetVerifyDepth(sslcont, 10);
 
-      IntPtr ptr00 = Marshal.AllocHGlobal(31);
+      IntPtr sessionId = Marshal.AllocHGlobal(31);
       byte[] bytes = Encoding.ASCII.GetBytes("JSS-" + ((host == null || host.Length < 1) ? "00000" : host.GetHashCode().ToString("x")));
       int len = bytes.Length < 30 ? bytes.Length : 30;
-      Marshal.Copy(bytes, 0, ptr00, len);    //Marshal.Copy(源,开始位置,目标,长度)
-      SslCtxSetSessionIdContext(sslcont, (char*)ptr00.ToPointer(), len);
-      Marshal.FreeHGlobal(ptr00);   //OpenSSL已复制
+      Marshal.Copy(bytes, 0, sessionId, len);    //Marshal.Copy(源,开始位置,目标,长度)
+      SslCtxSetSessionIdContext(sslcont, (char*)sessionId.ToPointer(), len);
+      Marshal.FreeHGlobal(sessionId);   //OpenSSL已复制
       ret = SslCtxUseCertificateFile(sslcont, certFile, FileType.Pem);
 
       if (ret != 1)
@@ -312,25 +312,25 @@ namespace Hashing
       return sslcont;
     }
 
-    private static void SetProtocols(IntPtr ctx, string cipher)
+    private static void SetProtocols(IntPtr ctx, string protocols)
     {
       //字母的大小写不区分
 
-      if (string.IsNullOrEmpty(cipher)) cipher = "sslv23";
+      if (string.IsNullOrEmpty(protocols)) protocols = "sslv23";
 
-      string[] ciphers;
-      if (cipher.IndexOf(" ") != -1) ciphers = cipher.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-      else if (cipher.IndexOf(",") != -1) ciphers = cipher.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-      else ciphers = new string[] { cipher };
+      string[] tokens;
+      if (protocols.IndexOf(" ") != -1) tokens = protocols.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+      else if (protocols.IndexOf(",") != -1) tokens = protocols.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+      else tokens = new string[] { protocols };
 
       bool ssl3 = false;
       bool tls10 = false;
       bool tls11 = false;
       bool tls12 = false;
 
-      foreach (string c in ciphers)
+      foreach (string token in tokens)
       {
-        switch (c.ToLower())
+        switch (token.ToLower())
         {
           case "ssl3":
           case "sslv3":
@@ -380,15 +380,15 @@ namespace Hashing
 
     }
 
-    private static void SetCipherList(IntPtr ssl, string cipher)
+    private static void SetCipherList(IntPtr ctx, string cipherList)
     {
-      if (string.IsNullOrEmpty(cipher)) return;
+      if (string.IsNullOrEmpty(cipherList)) return;
 
-      int ret = SslCtxSetCipherList(ssl, cipher);
+      int ret = SslCtxSetCipherList(ctx, cipherList);
       if (ret != 1)
       {
         string err = GetErrorString(ErrGetError());
-        SslCtxFree(ssl);
+        SslCtxFree(ctx);
         throw new Exception("*** Set Ssl Ciphers Failed: " + err);
       }
     }
@@ -421,7 +421,7 @@ namespace Hashing
     //flage & CRYPTO_LOCK        CRYPTO_LOCK for locking, CRYPTO_UNLOCK for unlocking, CRYPTO_READ for read locks and CRYPTO_WRITE.
     private static void LockingCallback(int mode, int type, IntPtr f, int l)
     {
-      bool locking = (mode & (1)) == (1);
+      bool locking = (mode & 1) == 1;
       if (locking)
       {
         pthread_mutex_lock(locks[type]);
@@ -456,10 +456,10 @@ namespace Hashing
       return new string(SSL_get_servername(ssl, 0));
     }
 
-    public static void FreeContext(IntPtr ssl)
+    public static void FreeContext(IntPtr ctx)
     {
-      if (ssl == IntPtr.Zero) return;
-      SslCtxFree(ssl);
+      if (ctx == IntPtr.Zero) return;
+      SslCtxFree(ctx);
     }
 
     public static void CloseSession(IntPtr ssl)
@@ -608,14 +608,14 @@ namespace Hashing
       }
     }
 
-    public static int SetOptions(IntPtr sslContext, int a)
+    public static int SetOptions(IntPtr sslContext, int options)
     {
-      return SSL_CTX_ctrl(sslContext, 32, a, IntPtr.Zero);
+      return SSL_CTX_ctrl(sslContext, 32, options, IntPtr.Zero);
     }
 
-    public static int AddOptions(IntPtr sslContext, int a)
+    public static int AddOptions(IntPtr sslContext, int options)
     {
-      return SSL_CTX_ctrl(sslContext, 32, a, IntPtr.Zero);
+      return SSL_CTX_ctrl(sslContext, 32, options, IntPtr.Zero);
     }
 
     private static int SetServernameCallback(IntPtr ssl_ctx, Func<IntPtr, IntPtr, IntPtr, ServerNameResult> func)
