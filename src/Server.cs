@@ -32,8 +32,6 @@ namespace Hashing
 
         #endregion
 
-        #region Section A
-
         /// <summary>
         /// Bit values are powers of two so options combine with bitwise OR; Bit3 to Bit5 are never
         /// given a name.
@@ -63,6 +61,5 @@ namespace Hashing
             public int Id;
             public bool IsEnabled;
         }
-        #endregion
     }
 }
