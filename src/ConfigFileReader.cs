@@ -88,16 +88,16 @@ namespace Hashing
 
 
     //返回  ; 链接value值
-    private static string GetValue(Dictionary<string, List<string>> path, string key)
+    private static string GetValue(Dictionary<string, List<string>> values, string key)
     {
-      if (path == null) return "";
+      if (values == null) return "";
       key = key.ToLower();
-      foreach (string k in path.Keys)
+      foreach (string k in values.Keys)
       {
         string lower = k.ToLower();
         if (lower == key)
         {
-          List<string> list = path[k];
+          List<string> list = values[k];
           if (list.Count == 1) return list[0];
           string[] arr = list.ToArray();
           return string.Join(";", arr);
