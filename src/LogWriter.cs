@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
-using AT = Mono.Unix.Native;
+using Mono.Unix.Native;
 
 namespace Hashing
 {
@@ -38,7 +38,7 @@ namespace Hashing
       WriteLogToFile(buffend);  //写入缓存中余下的
       if (write_fd > 0)
       {
-        AT.Syscall.close(write_fd);
+        Syscall.close(write_fd);
         write_fd = 0;
       }
       buff = null;
@@ -80,11 +80,11 @@ namespace Hashing
       if (string.IsNullOrEmpty(path)) return false;
 
       int fd;
-      if (!File.Exists(path)) fd = AT.Syscall.open(path, AT.OpenFlags.O_CREAT | AT.OpenFlags.O_RDWR, AT.FilePermissions.S_IRUSR | AT.FilePermissions.S_IWUSR | AT.FilePermissions.S_IRGRP | AT.FilePermissions.S_IROTH);
-      else fd = AT.Syscall.open(path, AT.OpenFlags.O_RDWR);
+      if (!File.Exists(path)) fd = Syscall.open(path, OpenFlags.O_CREAT | OpenFlags.O_RDWR, FilePermissions.S_IRUSR | FilePermissions.S_IWUSR | FilePermissions.S_IRGRP | FilePermissions.S_IROTH);
+      else fd = Syscall.open(path, OpenFlags.O_RDWR);
 
       write_fd = fd < 0 ? 0 : fd;
-      if (fd > 0) bytes = AT.Syscall.lseek(fd, 0, AT.SeekFlags.SEEK_END);
+      if (fd > 0) bytes = Syscall.lseek(fd, 0, SeekFlags.SEEK_END);
       if (bytes < 0) bytes = 0;
       return write_fd > 0;
     }
@@ -95,7 +95,7 @@ namespace Hashing
       if (write_fd < 1) { if (!CreateWriter()) return; }
       if (bytes > 8000000)
       {
-        AT.Syscall.close(write_fd);
+        Syscall.close(write_fd);
         write_fd = 0;
         try
         {
@@ -109,7 +109,7 @@ namespace Hashing
 
       fixed (byte* ptr = buff)
       {
-        long l = AT.Syscall.write(write_fd, ptr, (ulong)mlen);
+        long l = Syscall.write(write_fd, ptr, (ulong)mlen);
         if (l > 0) bytes += l;
       }
     }
