@@ -1061,40 +1061,40 @@ namespace Hashing
       if (length < 1)
         return -1;
       UnixSocketApis.IoVector[] vectors = new UnixSocketApis.IoVector[length];
-      int num1 = 0;
+      int index = 0;
       if (firstCount > 0)
       {
-        vectors[num1].Base = first + firstOffset;
-        vectors[num1].Length = (UIntPtr) (ulong) firstCount;
-        ++num1;
+        vectors[index].Base = first + firstOffset;
+        vectors[index].Length = (UIntPtr) (ulong) firstCount;
+        ++index;
       }
       if (secondCount > 0)
       {
-        vectors[num1].Base = second + secondOffset;
-        vectors[num1].Length = (UIntPtr) (ulong) secondCount;
+        vectors[index].Base = second + secondOffset;
+        vectors[index].Length = (UIntPtr) (ulong) secondCount;
       }
-      int num2;
+      int written;
       fixed (UnixSocketApis.IoVector* numPtr = vectors)
-        num2 = UnixSocketApis.WriteV(socket, numPtr, length);
-      if (num2 == 0)
+        written = UnixSocketApis.WriteV(socket, numPtr, length);
+      if (written == 0)
         return 0;
       // Splits the bytes written across the two regions. For example, with firstCount 10,
       // secondCount 20 and 15 written, first advances by 10 and second by 5. With 4 written, first
       // advances by 4 and second by 0.
-      if (num2 > 0)
+      if (written > 0)
       {
-        int num3 = firstCount;
-        int num4 = num2 - num3;
-        if (num4 < 0)
+        int firstSent = firstCount;
+        int secondSent = written - firstSent;
+        if (secondSent < 0)
         {
-          num3 = num2;
-          num4 = 0;
+          firstSent = written;
+          secondSent = 0;
         }
-        firstOffset = firstOffset + num3;
-        firstCount = firstCount - num3;
-        secondOffset = secondOffset + num4;
-        secondCount = secondCount - num4;
-        return num2;
+        firstOffset = firstOffset + firstSent;
+        firstCount = firstCount - firstSent;
+        secondOffset = secondOffset + secondSent;
+        secondCount = secondCount - secondSent;
+        return written;
       }
       Errno errno = Stdlib.GetLastError();
       // Transient errors, including ENOENT, return 0 so the caller retries later. Other errors
@@ -1150,40 +1150,40 @@ namespace Hashing
     public static unsafe int ReceiveBytes(int socket, byte* buffer, int offset, int count, ref int errorCode)
     {
       buffer += offset;
-      int num2 = 0;
-      int num1;
+      int retries = 0;
+      int result;
       while (true)
       {
-        int num3 = UnixSocketApis.Recv(socket, buffer, (IntPtr) count, UnixSocketApis.MsgDontWait);
-        if (num3 > 0)
+        int received = UnixSocketApis.Recv(socket, buffer, (IntPtr) count, UnixSocketApis.MsgDontWait);
+        if (received > 0)
         {
-          num1 = num3;
+          result = received;
           break;
         }
-        if (num3 == 0)
+        if (received == 0)
         {
-          num1 = -1;
+          result = -1;
           break;
         }
-        if (num2 > 30)
+        if (retries > 30)
         {
-          num1 = -1;
+          result = -1;
           break;
         }
         Errno errno = Stdlib.GetLastError();
         if (errno == 0 || errno == Errno.EAGAIN || errno == Errno.ENOENT || errno == Errno.EINTR)
         {
           Thread.Sleep(1);
-          ++num2;
+          ++retries;
         }
         else
         {
           errorCode = (int) errno;
-          num1 = -1;
+          result = -1;
           break;
         }
       }
-      return num1;
+      return result;
     }
 
     public static unsafe int TryReceive(IntPtr ssl, byte* buffer, int offset, int count)
